@@ -691,7 +691,7 @@ namespace GenericModule
 			// Prevents stuff like the steamcmd plugin trying to update the application directory before
 			// it's installed (and then having that removed). Also is just a general "is this ready to go" check
 			if (!module.settings.App.HasSuccessfullyUpdatedAtLeastOnce)
-				Update();
+				Update().WaitForCompletionAsync().Wait();
 
 			if (State == ApplicationState.Failed)
 			{
@@ -1999,7 +1999,7 @@ namespace GenericModule
 						return ActionResult.FailureReason($"'{tarBin}' is not installed.");
 					}
 
-					var tarArgs = archiveFileExtension == ".bz2" ? "xvf" : "zxf";
+					var tarArgs = archiveFileExtension == ".bz2" || archiveFileExtension == ".tar" ? "xvf" : "zxf";
 
 					var rc = Utilities.RunUtility(tarPath, $"{tarArgs} \"{archiveFilename}\"", Path.GetFullPath(destDir));
 

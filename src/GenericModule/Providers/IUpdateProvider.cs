@@ -6,6 +6,6 @@ namespace GenericModule
 {
     interface IUpdateProvider
     {
-        RunningTask Update(IDictionary<string, string> settingBacking, GenericModuleConfig settings);
+        RunningTask Update(IDictionary<string, string> settingBacking, GenericModuleSettings settings);
     }
 }

@@ -1,0 +1,125 @@
+using ModuleShared;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace GenericModule.Tests
+{
+    public class LifecycleTests
+    {
+        [Fact]
+        public void LoadsSettingsManifestsAndDefaults()
+        {
+            using (var t = new TestInstance(new { App = new { AppSettings = new { Name = "Kept" } } }))
+            {
+                Assert.Equal("Test", t.Module.settings.App.DisplayName);
+                Assert.Equal(new[] { "Port", "Name" }, t.Module.DynamicSettingSpecs.Select(s => s.FieldName));
+                Assert.Equal("server.cfg", Assert.Single(t.Module.MetaConfigFiles).ConfigFile);
+                Assert.Equal("27015", t.Module.Backing["Port"]);
+                Assert.Equal("Kept", t.Module.Backing["Name"]);
+            }
+        }
+
+        [Fact]
+        public void FirstStartUpdatesThenStartsWithArgumentsAndConfig()
+        {
+            var install = new object[]
+            {
+                new { UpdateSource = "CreateFile", UpdateSourceArgs = "server.sh", UpdateSourceData = TestInstance.Server },
+                new { UpdateSource = "SetExecutableFlag", UpdateSourceArgs = "server.sh" }
+            };
+
+            using (var t = new TestInstance(new { App = new { HasSuccessfullyUpdatedAtLeastOnce = false, UpdateSources = install } }, server: null))
+            {
+                t.StartAndWait();
+
+                Assert.Contains("ARGS --root ./ -port=27015", t.Entries());
+                Assert.Equal("hostname=Test Server", File.ReadAllText("server.cfg").Trim());
+                Assert.Contains("\"HasSuccessfullyUpdatedAtLeastOnce\": true", File.ReadAllText("GenericModule.json"));
+            }
+        }
+
+        [Fact]
+        public void ReadyModeNoneIsStartedAtOnce()
+        {
+            using (var t = new TestInstance(new { App = new { ApplicationReadyMode = "None" } }, server: "#!/bin/bash\nsleep 30\n"))
+            {
+                Assert.True(t.App.Start().Status);
+                Assert.Equal(ApplicationState.Started, t.App.State);
+            }
+        }
+
+        [Theory]
+        [InlineData(false, "Server Name")]
+        [InlineData(true, "specific IP address")]
+        public void StartIsRefused(bool forceIPBinding, string reason)
+        {
+            var specs = forceIPBinding ? TestInstance.Specs : "[{'FieldName':'Name','DisplayName':'Server Name','Required':true}]";
+            using (var t = new TestInstance(new { App = new { ForceIPBinding = forceIPBinding } }, specs))
+            {
+                var result = t.App.Start();
+
+                Assert.False(result.Status);
+                Assert.Contains(reason, result.Reason);
+                Assert.Empty(t.Entries());
+            }
+        }
+
+        [Theory]
+        [InlineData("String", "stop", 0)]
+        [InlineData("SIGTERM", null, 0)]
+        [InlineData("String", "ignored", 1)]
+        public void StopEndsTheServer(string exitMethod, string exitString, int exitTimeout)
+        {
+            using (var t = new TestInstance(new { App = new { ExitMethod = exitMethod, ExitString = exitString, ExitTimeout = exitTimeout } }))
+            {
+                t.StartAndWait();
+                t.App.Stop();
+
+                t.WaitFor(ApplicationState.Stopped);
+                Assert.Null(t.App.ApplicationProcess);
+            }
+        }
+
+        [Fact]
+        public void RestartStartsAgainAndKillStops()
+        {
+            using (var t = new TestInstance())
+            {
+                t.StartAndWait();
+                t.App.Restart();
+                t.WaitFor(ApplicationState.Stopped);
+                t.WaitFor(ApplicationState.Started);
+
+                t.App.Kill();
+                t.WaitFor(ApplicationState.Stopped);
+                Assert.Equal(2, t.Entries().Count(e => e.StartsWith("ARGS")));
+            }
+        }
+
+        [Fact]
+        public void UnexpectedExitRestartsUntilAutoRetryCountThenFails()
+        {
+            using (var t = new TestInstance(new { Limits = new { AutoRetryCount = 2 } }, server: "#!/bin/bash\necho ARGS\nexit 3\n"))
+            {
+                Assert.True(t.App.Start().Status);
+
+                t.WaitFor(ApplicationState.Failed);
+                Assert.Equal(2, t.Entries().Count(e => e == "ARGS"));
+            }
+        }
+
+        [Fact]
+        public void ChildProcessMonitorPicksTheMatchingChild()
+        {
+            var server = "#!/bin/bash\nsleep 54321 &\necho \"CHILD $!\"\necho READY\nwait\n";
+            using (var t = new TestInstance(new { App = new { MonitorChildProcessName = "sleep 54321", MonitorDirectChildOnly = true } }, server: server))
+            {
+                t.StartAndWait();
+
+                var child = t.Entries().Single(e => e.StartsWith("CHILD ")).Substring(6);
+                Assert.Equal(int.Parse(child), t.App.ApplicationProcess.MonitoredProcess.Id);
+            }
+        }
+    }
+}
