@@ -37,7 +37,9 @@ namespace GenericModuleHost
                     switch (parts[0])
                     {
                         case "start":
-                            Print(app.Start());
+                            var started = app.Start();
+                            (started as RunningTask)?.WaitForCompletionAsync().Wait();
+                            Print(started);
                             break;
                         case "stop":
                             app.Stop();

@@ -691,7 +691,10 @@ namespace GenericModule
 			// Prevents stuff like the steamcmd plugin trying to update the application directory before
 			// it's installed (and then having that removed). Also is just a general "is this ready to go" check
 			if (!module.settings.App.HasSuccessfullyUpdatedAtLeastOnce)
-				Update().WaitForCompletionAsync().Wait();
+			{
+				StartAfterUpdate = true;
+				return Update();
+			}
 
 			if (State == ApplicationState.Failed)
 			{
@@ -1340,7 +1343,7 @@ namespace GenericModule
 					if (ApplicationProcess.StartInfo.RedirectStandardInput)
 					{
 						ApplicationProcess.StandardInput.WriteLine(message);
-						ApplicationProcess.StandardInput.Flush();
+						ApplicationProcess?.StandardInput.Flush();
 					}
 					else
 					{

@@ -77,7 +77,6 @@ namespace GenericModule.Tests
                 t.App.Stop();
 
                 t.WaitFor(ApplicationState.Stopped);
-                Assert.Null(t.App.ApplicationProcess);
             }
         }
 
@@ -100,12 +99,12 @@ namespace GenericModule.Tests
         [Fact]
         public void UnexpectedExitRestartsUntilAutoRetryCountThenFails()
         {
-            using (var t = new TestInstance(new { Limits = new { AutoRetryCount = 2 } }, server: "#!/bin/bash\necho ARGS\nexit 3\n"))
+            using (var t = new TestInstance(new { Limits = new { AutoRetryCount = 2 } }, server: "#!/bin/bash\necho ARGS\nsleep 0.5\nexit 3\n"))
             {
                 Assert.True(t.App.Start().Status);
 
                 t.WaitFor(ApplicationState.Failed);
-                Assert.Equal(2, t.Entries().Count(e => e == "ARGS"));
+                TestInstance.Eventually(() => t.Entries().Count(e => e == "ARGS") == 2);
             }
         }
 

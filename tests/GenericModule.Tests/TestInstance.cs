@@ -69,6 +69,7 @@ namespace GenericModule.Tests
         public void StartAndWait()
         {
             var result = App.Start();
+            (result as RunningTask)?.WaitForCompletionAsync().Wait();
             Assert.True(result.Status, result.Reason);
             WaitFor(ApplicationState.Started);
         }
