@@ -187,6 +187,7 @@ namespace GenericModule
             {
                 var trimmed = line.Trim();
                 var separator = trimmed.IndexOf('=');
+                var name = separator > 0 ? trimmed.Substring(0, separator).Trim() : null;
 
                 if (ini && IsSection(trimmed))
                 {
@@ -194,10 +195,9 @@ namespace GenericModule
                     section = trimmed.Substring(1, trimmed.Length - 2);
                     output.Add(line);
                 }
-                else if (separator > 0 && values.ContainsKey(Qualify(section, trimmed.Substring(0, separator).Trim())))
+                else if (name != null && values.TryGetValue(Qualify(section, name), out var value))
                 {
-                    var name = trimmed.Substring(0, separator).Trim();
-                    output.Add($"{name}={values[Qualify(section, name)]}");
+                    output.Add($"{name}={value}");
                     pending.Remove(Qualify(section, name));
                 }
                 else
