@@ -77,6 +77,7 @@ namespace GenericModuleHost
                     }
                 }
             }
+            module.SaveChanges(null, EventArgs.Empty);
         }
 
         private static void Print(ActionResult result)

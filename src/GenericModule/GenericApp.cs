@@ -1427,7 +1427,7 @@ namespace GenericModule
 
 					if (source.UnzipUpdateSource)
 					{
-						return await ExtractArchive(source, Path.GetFileName(source.UpdateSourceData));
+						return await ExtractArchive(source, source.UpdateSourceData);
 					}
 
 					return ActionResult.Success;
@@ -1520,7 +1520,7 @@ namespace GenericModule
 					return ActionResult.Success;
 
 				case GenericModuleConfig.UpdateSteps.ExtractArchive:
-					return await ExtractArchive(source, Path.GetFileName(source.UpdateSourceData));
+					return await ExtractArchive(source, source.UpdateSourceData);
 
 				case GenericModuleConfig.UpdateSteps.MoveFile:
 					if (source.OverwriteExistingFiles || !File.Exists(source.UpdateSourceData))

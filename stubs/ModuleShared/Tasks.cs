@@ -1,6 +1,5 @@
 // Stand-in for the AMP host's shared library (ModuleShared): running tasks and the task manager.
 using System;
-using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -78,15 +77,9 @@ namespace ModuleShared
 
     public class TaskManager
     {
-        public List<RunningTask> Tasks { get; } = new();
-
         public RunningTask CreateTask(string name, string description, bool isHidden, bool isIndeterminate, bool isAppStateTask, object context, bool fastDismiss, bool isSilent)
         {
-            var task = new RunningTask { Name = name, Description = description, IsIndeterminate = isIndeterminate, FastDismiss = fastDismiss };
-            lock (Tasks)
-                Tasks.Add(task);
-
-            return task;
+            return new RunningTask { Name = name, Description = description, IsIndeterminate = isIndeterminate, FastDismiss = fastDismiss };
         }
     }
 }

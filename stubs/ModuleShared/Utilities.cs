@@ -56,9 +56,6 @@ namespace ModuleShared
                 WorkingDirectory = workingDir ?? ""
             };
 
-            foreach (var variable in environment ?? new Dictionary<string, string>())
-                info.Environment[variable.Key] = variable.Value;
-
             var process = new Process { StartInfo = info };
             var outputLock = new object();
             DataReceivedEventHandler deliver(Action<string> callback) => (s, e) =>
@@ -118,9 +115,6 @@ namespace ModuleShared
                 }
 
                 File.Move(partial, target, true);
-                if (endTask)
-                    task?.End();
-
                 return true;
             }
             catch (Exception ex)
@@ -128,9 +122,6 @@ namespace ModuleShared
                 DefaultLogger.Error($"Download of {url} failed: {ex.Message}");
                 if (File.Exists(partial))
                     File.Delete(partial);
-
-                if (endTask)
-                    task?.End(TaskState.Failed, ex.Message);
 
                 return false;
             }

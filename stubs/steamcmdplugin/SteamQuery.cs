@@ -123,16 +123,17 @@ namespace steamcmdplugin
 
         private void OnPacket(UdpClient udp, UdpReceiveResult packet)
         {
-            PacketReceived?.Invoke(this, EventArgs.Empty);
             var data = packet.Buffer;
             var request = SteamQueryClient.InfoRequest;
-            if (data.Length >= request.Length && data.Take(request.Length).SequenceEqual(request))
+            bool isQuery = data.Length >= request.Length && data.Take(request.Length).SequenceEqual(request);
+            var reply = responsedata;
+            if (isQuery && reply != null)
             {
-                var reply = responsedata;
-                if (reply != null)
-                {
-                    udp.Send(reply, reply.Length, packet.RemoteEndPoint);
-                }
+                udp.Send(reply, reply.Length, packet.RemoteEndPoint);
+            }
+            PacketReceived?.Invoke(this, EventArgs.Empty);
+            if (isQuery)
+            {
                 ServerQueryReceived?.Invoke(this, EventArgs.Empty);
             }
         }

@@ -74,7 +74,7 @@ namespace steamcmdplugin
             {
                 task.ProgressPercent = 100;
             }
-            UpdateProgressChanged?.Invoke(this, new UpdateProgressChangedEventArgs { Progress = failed ? 0 : 100, Finished = !failed, Error = failed });
+            UpdateProgressChanged?.Invoke(this, new UpdateProgressChangedEventArgs { Finished = !failed, Error = failed });
             task.End(failed ? TaskState.Failed : TaskState.Completed, reason);
         }
 
@@ -91,7 +91,6 @@ namespace steamcmdplugin
                 var progress = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
                 task.ProgressPercent = (int)progress;
                 task.PushUpdates();
-                UpdateProgressChanged?.Invoke(this, new UpdateProgressChangedEventArgs { Progress = progress });
             }
         }
 
@@ -111,7 +110,6 @@ namespace steamcmdplugin
 
         public class UpdateProgressChangedEventArgs : EventArgs
         {
-            public double Progress { get; set; }
             public bool Finished { get; set; }
             public bool Error { get; set; }
         }

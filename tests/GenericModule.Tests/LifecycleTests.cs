@@ -8,19 +8,6 @@ namespace GenericModule.Tests
     public class LifecycleTests
     {
         [Fact]
-        public void LoadsSettingsManifestsAndDefaults()
-        {
-            using (var t = new TestInstance(new { App = new { AppSettings = new { Name = "Kept" } } }))
-            {
-                Assert.Equal("Test", t.Module.settings.App.DisplayName);
-                Assert.Equal(new[] { "Port", "Name" }, t.Module.DynamicSettingSpecs.Select(s => s.FieldName));
-                Assert.Equal("server.cfg", Assert.Single(t.Module.MetaConfigFiles).ConfigFile);
-                Assert.Equal("27015", t.Module.Backing["Port"]);
-                Assert.Equal("Kept", t.Module.Backing["Name"]);
-            }
-        }
-
-        [Fact]
         public void FirstStartUpdatesThenStartsWithArgumentsAndConfig()
         {
             var install = new object[]

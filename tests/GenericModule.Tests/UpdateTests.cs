@@ -64,7 +64,7 @@ namespace GenericModule.Tests
                     new { UpdateSource = "CopyFilePath", UpdateSourceArgs = "sub/a.txt", UpdateSourceData = "sub/b.txt" },
                     new { UpdateSource = "MoveFile", UpdateSourceArgs = "sub/b.txt", UpdateSourceData = "sub/c.txt" },
                     new { UpdateSource = "FetchURL", UpdateSourceData = url + "pack.zip", UpdateSourceTarget = "dl", UnzipUpdateSource = true },
-                    new { UpdateSource = "ExtractArchive", UpdateSourceData = "archive.tar", UpdateSourceTarget = "untar" },
+                    new { UpdateSource = "ExtractArchive", UpdateSourceData = "packs/archive.tar", UpdateSourceTarget = "untar" },
                     new { UpdateSource = "Executable", UpdateSourceData = "/bin/sh", UpdateSourceArgs = "-c \"echo ran > ran.txt; echo tool output\"" },
                     new { UpdateSource = "SetExecutableFlag", UpdateSourceArgs = "sub/a.txt" },
                     new { UpdateSource = "CreateSymlink", UpdateSourceArgs = "sub/a.txt", UpdateSourceData = "link.txt" },
@@ -87,7 +87,8 @@ namespace GenericModule.Tests
                 using (var t = new TestInstance(new { App = app }))
                 {
                     File.WriteAllText("packed.txt", "packed");
-                    TestInstance.Run("tar", "cf archive.tar packed.txt", t.Dir);
+                    Directory.CreateDirectory("packs");
+                    TestInstance.Run("tar", "cf packs/archive.tar packed.txt", t.Dir);
                     var watch = Stopwatch.StartNew();
 
                     var task = t.App.Update();

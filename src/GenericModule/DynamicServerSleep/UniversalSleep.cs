@@ -117,7 +117,7 @@ namespace GenericModule
             }
 
             bool steam = steamServer?.Init() ?? true;
-            bool udp = udpServer?.Init() ?? false;
+            bool udp = udpServer?.Init() ?? true;
 
             return ActionResult.FromBool(steam && udp);
         }
