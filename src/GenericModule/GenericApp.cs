@@ -479,7 +479,7 @@ namespace GenericModule
 					UseShellExecute = false,
 					CreateNoWindow = false,
 					StandardErrorEncoding = module.settings.App.HasReadableConsole ? Encoding.UTF8 : null,
-					StandardOutputEncoding = module.settings.App.HasWriteableConsole ? Encoding.UTF8 : null,
+					StandardOutputEncoding = module.settings.App.HasReadableConsole ? Encoding.UTF8 : null,
 					WorkingDirectory = workingDir.FullName,
 					FileName = exec.FullName,
 					Arguments = GenerateCommandLineArgs(),
@@ -1103,7 +1103,7 @@ namespace GenericModule
 
 		public void StopApplication(bool andRestart = false, bool andSleep = false)
 		{
-			if (State != ApplicationState.Stopped)
+			if (State != ApplicationState.Stopped && ApplicationProcess != null)
 			{
 				State = andRestart ? ApplicationState.Restarting : andSleep ? ApplicationState.PreSleeping : ApplicationState.Stopping;
 
@@ -1597,7 +1597,7 @@ namespace GenericModule
 					"Support Article: AMP Depdencencies - Git");
 			}
 
-			var repoDir = Path.Combine(module.settings.App.BaseDirectory, source.UpdateSourceTarget);
+			var repoDir = Path.Combine(BaseDirectory, source.UpdateSourceTarget);
 			var repoDirParent = new DirectoryInfo(repoDir).Parent.FullName;
 
 			if (Directory.Exists(Path.Combine(repoDir, ".git")))
@@ -1949,11 +1949,14 @@ namespace GenericModule
 			var task = module.taskManager.CreateTask($"Downloading {module.settings.App.DisplayName}", "", false, false, false, null, false, false);
 			var downloadResult = await Utilities.DownloadFileWithProgressAsync(info.UpdateSourceData, savetarget, task, false, "CaldaNix/AMP_DLM");
 
-			if (info.UnzipUpdateSource)
+			if (downloadResult && info.UnzipUpdateSource)
 			{
 				var extractResult = await ExtractArchive(info, savetarget);
 				if (!extractResult.Status)
+				{
 					task.End(TaskState.Failed, extractResult.Reason);
+					return extractResult;
+				}
 				else
 				{
 					task.End();
@@ -1969,7 +1972,7 @@ namespace GenericModule
 		private async Task<ActionResult> ExtractArchive(GenericModuleConfig.UpdateSourceInfo info, string archiveFilename)
 		{
 			var destDir = Path.GetFullPath(string.IsNullOrWhiteSpace(info.UpdateSourceTarget)
-							? module.settings.App.BaseDirectory
+							? BaseDirectory
 							: Path.Combine(module.settings.App.RootDir, info.UpdateSourceTarget));
 			var archiveFileExtension = Path.GetExtension(archiveFilename).ToLower();
 			archiveFilename = Path.GetFullPath(archiveFilename);

@@ -1,3 +1,4 @@
+using GenericModuleConfig;
 using ModuleShared;
 using System;
 using System.Collections.Generic;
@@ -150,6 +151,8 @@ namespace GenericModule.Tests
                 t.App.Tick(null, EventArgs.Empty);
                 t.App.Tick(null, EventArgs.Empty);
                 t.WaitFor(ApplicationState.Sleeping);
+                t.App.Stop();
+                Assert.Equal(ApplicationState.Sleeping, t.App.State);
 
                 using (var client = new UdpClient())
                 {
@@ -161,6 +164,24 @@ namespace GenericModule.Tests
                 }
                 Assert.Equal(2, t.Entries().Count(e => e.StartsWith("ARGS")));
             }
+        }
+
+        [Fact]
+        public void SleepIsRefusedWhileItsListenersRun()
+        {
+            int port;
+            using (var probe = new UdpClient(0))
+            {
+                port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            }
+
+            var sleep = new UniversalSleep(IPAddress.Loopback, 0, port, SleepWakeupModes.OnUDPPacket, null);
+            Assert.True(sleep.Sleep().Status);
+            Assert.Equal("Sleep is already running.", sleep.Sleep().Reason);
+
+            sleep.Stop();
+            Assert.True(sleep.Sleep().Status);
+            sleep.Stop();
         }
     }
 }

@@ -26,10 +26,12 @@ namespace GenericModule.Tests
             }
         }
 
-        [Fact]
-        public void ReadyModeNoneIsStartedAtOnce()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ReadyModeNoneIsStartedAtOnce(bool readableConsole)
         {
-            using (var t = new TestInstance(new { App = new { ApplicationReadyMode = "None" } }, server: "#!/bin/bash\nsleep 30\n"))
+            using (var t = new TestInstance(new { App = new { ApplicationReadyMode = "None", HasReadableConsole = readableConsole } }, server: "#!/bin/bash\nsleep 30\n"))
             {
                 Assert.True(t.App.Start().Status);
                 Assert.Equal(ApplicationState.Started, t.App.State);

@@ -38,6 +38,7 @@ namespace GenericModule.Tests
                 {
                     var context = await listener.GetContextAsync();
                     var body = context.Request.Url.AbsolutePath == "/index.json" ? index : zip.ToArray();
+                    context.Response.StatusCode = context.Request.Url.AbsolutePath == "/missing.zip" ? 404 : 200;
                     context.Response.OutputStream.Write(body, 0, body.Length);
                     context.Response.Close();
                 }
@@ -63,7 +64,7 @@ namespace GenericModule.Tests
                     new { UpdateSource = "CreateFile", UpdateSourceArgs = "sub/a.txt", UpdateSourceData = "hello" },
                     new { UpdateSource = "CopyFilePath", UpdateSourceArgs = "sub/a.txt", UpdateSourceData = "sub/b.txt" },
                     new { UpdateSource = "MoveFile", UpdateSourceArgs = "sub/b.txt", UpdateSourceData = "sub/c.txt" },
-                    new { UpdateSource = "FetchURL", UpdateSourceData = url + "pack.zip", UpdateSourceTarget = "dl", UnzipUpdateSource = true },
+                    new { UpdateSource = "FetchURL", UpdateSourceData = url + "pack.zip", UnzipUpdateSource = true },
                     new { UpdateSource = "ExtractArchive", UpdateSourceData = "packs/archive.tar", UpdateSourceTarget = "untar" },
                     new { UpdateSource = "Executable", UpdateSourceData = "/bin/sh", UpdateSourceArgs = "-c \"echo ran > ran.txt; echo tool output\"" },
                     new { UpdateSource = "SetExecutableFlag", UpdateSourceArgs = "sub/a.txt" },
@@ -78,6 +79,7 @@ namespace GenericModule.Tests
                 var app = new
                 {
                     HasSuccessfullyUpdatedAtLeastOnce = false,
+                    BaseDirectory = "",
                     SmartExcludeSupported = true,
                     SmartExcludeExemptions = new[] { "*.json" },
                     AppSettings = new { Mode = "lite" },
@@ -98,7 +100,7 @@ namespace GenericModule.Tests
                     Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(1));
                     Assert.Equal("hello", File.ReadAllText("sub/c.txt"));
                     Assert.False(File.Exists("sub/b.txt"));
-                    Assert.Equal("zipped", File.ReadAllText("dl/zipped.txt"));
+                    Assert.Equal("zipped", File.ReadAllText("zipped.txt"));
                     Assert.Equal("packed", File.ReadAllText("untar/packed.txt"));
                     Assert.Equal("ran", File.ReadAllText("ran.txt").Trim());
                     Assert.Contains(t.App.ConsoleEntries, e => e.Source == "sh" && e.Contents == "tool output");
@@ -121,17 +123,24 @@ namespace GenericModule.Tests
             Directory.Delete(repo, true);
         }
 
-        [Fact]
-        public void FailingStageFailsTheUpdateWithItsReason()
+        [Theory]
+        [InlineData("DelegateToPlugin", "", "No update provider")]
+        [InlineData("FetchURL", "index.json", "not a supported archive")]
+        [InlineData("FetchURL", "missing.zip", "")]
+        public void FailingStageFailsTheUpdateWithItsReason(string source, string file, string reason)
         {
-            var stages = new object[] { new { UpdateSource = "DelegateToPlugin" }, new { UpdateSource = "CreateFile", UpdateSourceArgs = "after.txt" } };
-            using (var t = new TestInstance(new { App = new { UpdateSources = stages } }))
+            using (var http = Serve(out var url))
+            using (var t = new TestInstance(new { App = new { UpdateSources = new object[]
+            {
+                new { UpdateSource = source, UpdateSourceData = url + file, UnzipUpdateSource = true },
+                new { UpdateSource = "CreateFile", UpdateSourceArgs = "after.txt" }
+            } } }))
             {
                 var task = t.App.Update();
                 task.WaitForCompletionAsync().Wait(10000);
 
                 Assert.False(task.Status);
-                Assert.Contains("No update provider", task.Reason);
+                Assert.Contains(reason, task.Reason ?? "");
                 Assert.Equal(ApplicationState.Failed, t.App.State);
                 Assert.False(File.Exists("after.txt"));
             }

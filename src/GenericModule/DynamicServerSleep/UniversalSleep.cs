@@ -118,6 +118,7 @@ namespace GenericModule
 
             bool steam = steamServer?.Init() ?? true;
             bool udp = udpServer?.Init() ?? true;
+            IsActive = steam && udp;
 
             return ActionResult.FromBool(steam && udp);
         }
