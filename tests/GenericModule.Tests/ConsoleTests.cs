@@ -13,6 +13,14 @@ namespace GenericModule.Tests
 {
     public class ConsoleTests
     {
+        private static int FreeUdpPort()
+        {
+            using (var probe = new UdpClient(0))
+            {
+                return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            }
+        }
+
         [Fact]
         public void CommandsOverStdioComeBackFilteredWithoutThrowawayLines()
         {
@@ -121,12 +129,7 @@ namespace GenericModule.Tests
         [Fact]
         public void SleepsAfterEmptyTicksAndWakesOnUdpPacket()
         {
-            int port;
-            using (var probe = new UdpClient(0))
-            {
-                port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-            }
-
+            var port = FreeUdpPort();
             var app = new
             {
                 SupportsUniversalSleep = true,
@@ -169,12 +172,7 @@ namespace GenericModule.Tests
         [Fact]
         public void SleepIsRefusedWhileItsListenersRun()
         {
-            int port;
-            using (var probe = new UdpClient(0))
-            {
-                port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-            }
-
+            var port = FreeUdpPort();
             var sleep = new UniversalSleep(IPAddress.Loopback, 0, port, SleepWakeupModes.OnUDPPacket, null);
             Assert.True(sleep.Sleep().Status);
             Assert.Equal("Sleep is already running.", sleep.Sleep().Reason);
