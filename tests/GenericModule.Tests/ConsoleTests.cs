@@ -154,6 +154,7 @@ namespace GenericModule.Tests
                 t.App.Tick(null, EventArgs.Empty);
                 t.App.Tick(null, EventArgs.Empty);
                 t.WaitFor(ApplicationState.Sleeping);
+                TestInstance.Eventually(() => t.App.ApplicationProcess == null);
                 t.App.Stop();
                 Assert.Equal(ApplicationState.Sleeping, t.App.State);
 
