@@ -680,7 +680,7 @@ namespace GenericModule
 		public ActionResult Start()
 		{
 			var missingRequiredSettings = module.DynamicSettingSpecs.Where(d => d.Required)
-						.Where(d => string.IsNullOrWhiteSpace(module.settings.App.AppSettings.ValueOrDefault(d.FieldName, null)?.ToString()));
+						.Where(d => string.IsNullOrWhiteSpace(module.settings.App.AppSettings.ValueOrDefault(d.FieldName, null)));
 
 			if (missingRequiredSettings.Any())
 				return ActionResult.FailureReason($"The following settings have no value, but are required for this application: " +
@@ -856,7 +856,7 @@ namespace GenericModule
 
 			if (!string.IsNullOrWhiteSpace(module.settings.App.MonitorChildProcessName))
 			{
-				if (module.platform.OS.ToString() != "Windows")
+				if (module.platform.OS != SupportedOS.Windows)
 				{
 					ToMonitor = null;
 					SetupChildProcessMonitor();
@@ -1290,10 +1290,10 @@ namespace GenericModule
 				module.log.Debug($"Error sending signal to process {ToMonitor.Id}");
 				module.log.WriteException(ex);
 			}
-			var fuckyouvalueoffunctiongroupingchildren = ApplicationProcess?.GetChildren().Flatten(p => p.GetChildren());
-			if (fuckyouvalueoffunctiongroupingchildren == null)
+			var applicationChildren = ApplicationProcess?.GetChildren().Flatten(p => p.GetChildren());
+			if (applicationChildren == null)
 				return;
-			foreach (var child in fuckyouvalueoffunctiongroupingchildren)
+			foreach (var child in applicationChildren)
 			{
 				try
 				{
@@ -1729,7 +1729,7 @@ namespace GenericModule
 			}
 
 			var missingRequiredSettings = module.DynamicSettingSpecs.Where(d => d.Required)
-						.Where(d => String.IsNullOrWhiteSpace(module.settings.App.AppSettings.ValueOrDefault(d.FieldName, null)?.ToString()));
+						.Where(d => String.IsNullOrWhiteSpace(module.settings.App.AppSettings.ValueOrDefault(d.FieldName, null)));
 
 			if (missingRequiredSettings.Any())
 				return RunningTask.FailureReason($"The following settings have no value, but are required for this application: " +
@@ -1737,7 +1737,7 @@ namespace GenericModule
 												  module.settings.Meta.ExtraSetupStepsURI);
 
 			var isFastUpdate = module.settings.App.UpdateSources.Count(s => !s.IsFastStage) < 2;
-			var MultiUpdateTask = module.taskManager.CreateTask("Running Update Tasks", "", false, false, false, null, isFastUpdate, false) as RunningTask;
+			var MultiUpdateTask = module.taskManager.CreateTask("Running Update Tasks", "", false, false, false, null, isFastUpdate, false);
 			MultiUpdateTask.FastDismiss = true;
 
 			Task.Run(async () =>
@@ -1753,7 +1753,7 @@ namespace GenericModule
 				{
 					steps++;
 
-					var percent = ((float)steps / (float)module.settings.App.UpdateSources.Count()) * 100;
+					var percent = ((float)steps / module.settings.App.UpdateSources.Count()) * 100;
 					MultiUpdateTask.Speed = $"Update step {steps}/{module.settings.App.UpdateSources.Count()} - {stage.UpdateStageName}";
 					MultiUpdateTask.ProgressPercent = (int)percent;
 

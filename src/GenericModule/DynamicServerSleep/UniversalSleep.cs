@@ -60,7 +60,7 @@ namespace GenericModule
 
                 if (wakeupMode.HasFlag(SleepWakeupModes.OnUDPPacket))
                 {
-                    udpServer.UDPPacketReceived += UdpServer_UDPPacketReceived; ;
+                    udpServer.UDPPacketReceived += UdpServer_UDPPacketReceived;
                 }
 
                 if (QueryPort == 0 || WakeupMode == SleepWakeupModes.OnUDPPacket)
